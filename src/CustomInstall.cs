@@ -120,6 +120,11 @@ namespace RFCalCustomInstaller
                     // which then unregisters both components.
                     throw e;
                 }
+                finally
+                {
+                    // Releases the process handle now rather than at finalization.
+                    process.Dispose();
+                }
             }
         }
 
@@ -129,10 +134,10 @@ namespace RFCalCustomInstaller
             {
                 try
                 {
-                    // regasm is run from a fixed .NET 4.0 32-bit framework path; with /codebase
-                    // the registry records the DLL's full path, so the DLL must not move after
-                    // install.
-                    ProcessStartInfo psi = new ProcessStartInfo(@"C:\Windows\Microsoft.NET\Framework\v4.0.30319\regasm");
+                    // regasm is run from the .NET 4.0 32-bit framework folder under the Windows
+                    // folder, whichever drive that is on; with /codebase the registry records the
+                    // DLL's full path, so the DLL must not move after install.
+                    ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), @"Microsoft.NET\Framework\v4.0.30319\regasm"));
                     psi.WindowStyle = ProcessWindowStyle.Minimized;
                     string dllLoc = Path.Combine(dst, @"QSPR3xttParse.dll");
                     string tlbLoc = Path.Combine(dst, @"QSPR3xttParse.tlb");
@@ -146,8 +151,10 @@ namespace RFCalCustomInstaller
                         psi.Arguments = string.Format("/unregister \"{0}\" ", dllLoc);
                     }
 
-                    Process p = Process.Start(psi);
-                    p.WaitForExit();
+                    using (Process p = Process.Start(psi))
+                    {
+                        p.WaitForExit();
+                    }
                 }
                 catch (Exception e)
                 {
