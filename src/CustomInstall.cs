@@ -186,22 +186,22 @@ namespace RFCalCustomInstaller
 
                 // The workspace config lives on the system drive root, not under the install
                 // folder, so its location follows the drive Windows is on.
-                string curDstConfigPath = Path.GetPathRoot(Environment.SystemDirectory) + "Talvavan\\QSPR\\QSPRConfigurations\\Workspace.config";
-                string newDstConfigPath = Path.GetPathRoot(Environment.SystemDirectory) + "Talvavan\\QSPR\\QSPRConfigurations\\Workspace_NEW.config";
+                string curWorkspaceConfigPath = Path.GetPathRoot(Environment.SystemDirectory) + "Talvavan\\QSPR\\QSPRConfigurations\\Workspace.config";
+                string newWorkspaceConfigPath = Path.GetPathRoot(Environment.SystemDirectory) + "Talvavan\\QSPR\\QSPRConfigurations\\Workspace_NEW.config";
                 string curFeatureConfigPath = Path.Combine(dst, "Feature.config");
                 string newFeatureConfigPath = Path.Combine(dst, "Feature_NEW.config");
 
                 WriteLogMsg("\n\ndst=" + dst);
                 WriteLogMsg("\n\nUSERSELECTION=" + configChoice);
                 WriteLogMsg("\n\nFeature.config=" + curFeatureConfigPath);
-                WriteLogMsg("\n\nWorkspace.config=" + curDstConfigPath);
+                WriteLogMsg("\n\nWorkspace.config=" + curWorkspaceConfigPath);
 
                 // Only "2" skips the replacement, so any other value, including an empty string,
                 // replaces both config files.
                 if (configChoice != "2" && configChoice != null)
                 {
                     WriteLogMsg("\n\nReplacing workspace config with new file");
-                    if (File.Exists(newDstConfigPath))
+                    if (File.Exists(newWorkspaceConfigPath))
                     {
                         try
                         {
@@ -209,8 +209,8 @@ namespace RFCalCustomInstaller
                             // The current file is overwritten before the _NEW file is deleted, so
                             // a failed delete leaves both copies and the next install copies
                             // again.
-                            File.Copy(newDstConfigPath, curDstConfigPath, true);
-                            File.Delete(newDstConfigPath);
+                            File.Copy(newWorkspaceConfigPath, curWorkspaceConfigPath, true);
+                            File.Delete(newWorkspaceConfigPath);
                             WriteLogMsg("\n\nFile successfully copied");
                         }
                         catch (Exception ex)
